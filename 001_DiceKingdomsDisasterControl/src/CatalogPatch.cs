@@ -57,9 +57,9 @@ internal static class MultiMeteorPatch
     {
         var r = Plugin.Session.Active;
         if (!r.Modified) return;
-        // Any policy other than Preserve turns multi-meteor off. ForceMultiMeteor only applies
-        // under Preserve.
-        if (r.Excess != ExcessPolicy.Preserve) __result = false;
+        // Any excess mode other than Vanilla turns multi-meteor off. ForceMultiMeteor only applies
+        // under Vanilla.
+        if (r.Excess != ExcessSkullMode.Vanilla) __result = false;
         else if (r.ForceMultiMeteor) __result = true;
     }
 }

@@ -57,6 +57,31 @@ public sealed class ControlPanel : MonoBehaviour
             : "Для старта все участники должны подтвердить правила и версию мода.";
     }
 
+    /// <summary>
+    /// Ticks the session every frame, finds and builds the game's settings window (at most once a
+    /// second, again after it was destroyed), and keeps the open tab's status and rows current.
+    /// </summary>
+    public void Update()
+    {
+        try
+        {
+            var now = Time.realtimeSinceStartup;
+            Plugin.Session.Tick(now);
+            if (window == null)
+            {
+                if (now < next) return;
+                next = now + 1;
+                var found = Resources.FindObjectsOfTypeAll<SettingSetsInterface>().FirstOrDefault(s => s != null);
+                if (found == null) return;
+                Build(found);
+            }
+            if (!Opened) return;
+            status.text = Ru ? TranslateStatus() : Plugin.Session.Status;
+            if (Settings.Serialize(Plugin.Session.Draft) + Ru != rendered) Render();
+        }
+        catch (Exception exception) { Plugin.Error(exception); }
+    }
+
     public void SetOpen(bool value)
     {
         // Build has not run yet, so there is no tab to show or hide.

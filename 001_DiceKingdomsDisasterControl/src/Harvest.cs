@@ -35,9 +35,9 @@ internal static class MeteorPatch
     static System.Reflection.MethodBase TargetMethod() => AccessTools.Method(typeof(Meteorite).GetNestedTypes().Single(t => t.Name == "_Execute_d__4"), "MoveNext");
     static void Postfix(Game.Meteorite._Execute_d__4 __instance, ref bool __result)
     {
-        // Acts only after a MoveNext that returned true in state 1. Default targeting is never
+        // Acts only after a MoveNext that returned true in state 1. Vanilla targeting is never
         // touched.
-        if (!__result || __instance.__1__state != 1 || Plugin.Session.Active.Targeting == MeteorTargeting.Default) return;
+        if (!__result || __instance.__1__state != 1 || Plugin.Session.Active.Targeting == MeteorTargeting.VanillaTargeting) return;
         try {
             var grid = __instance._island_5__2.grid; int radius = __instance.__4__this.radius; var impact = __instance._impact_5__3;
             var castle = new System.Collections.Generic.List<Unity.Mathematics.int2>();

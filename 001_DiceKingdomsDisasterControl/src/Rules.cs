@@ -23,7 +23,7 @@ public sealed record Rules
     /// as a modification.
     /// </summary>
     public bool Modified =>
-        Targeting != MeteorTargeting.WeightedRandom || Excess != ExcessSkullMode.Vanilla || AllowSkullReroll ||
+        Targeting != MeteorTargeting.VanillaTargeting || Excess != ExcessSkullMode.Vanilla || AllowSkullReroll ||
         ForceMultiMeteor || DiseasePercent != 100 || RevoltPercent != 100 || MeteorLimit != 16 || Disabled.Length > 0;
     public bool Enabled(string id) => !Disabled.Contains(id, StringComparer.Ordinal);
     public static Rules For(Preset preset, IEnumerable<string> disasters) => preset switch
@@ -245,6 +245,19 @@ public sealed partial class RuleSession
         ApplyIntensity();
         Plugin.Instance.Log.LogInfo($"Match rules frozen: {active.Preset}; {digest}; acknowledged={AcknowledgedPeers}");
         return true;
+    }
+    /// <summary>
+    /// Scales the table's Disease and Revolt from the game's originals, remembered once per table,
+    /// so repeated calls never compound.
+    /// </summary>
+    internal void ApplyIntensity()
+    {
+        var data = Catalog.Data;
+        if (data == null) return;
+        if (intensityData != null && intensityData.Pointer != data.Pointer) RestoreIntensity();
+        if (intensityData == null) { intensityData = data; originalDisease = data.disease.percentageAffected; originalRevolt = data.revolt.percentageLost; }
+        data.disease.percentageAffected = SkullRules.Scale(originalDisease, active.DiseasePercent);
+        data.revolt.percentageLost = SkullRules.Scale(originalRevolt, active.RevoltPercent);
     }
     private void RestoreIntensity()
     {

@@ -415,6 +415,22 @@ public sealed class AudioRuntime : MonoBehaviour
 		ApplySound(menu.menuMusic);
 	}
 
+	public void DisableMenu(MainMenu menu)
+	{
+		// Only the active menu's playlist state is forgotten, so the playlist stops chaining
+		// tracks for a menu that is gone.
+		if (activeMenu == null || activeMenu.Pointer != menu.Pointer)
+		{
+			return;
+		}
+
+		activeMenu = null;
+		menuPool = null;
+		menuSlot = null;
+		menuTicket = 0;
+		menuSnapshot = null;
+	}
+
 	internal void PreparePlay(Sound sound)
 	{
 		ApplySound(sound);
