@@ -63,11 +63,13 @@ static class Program
     static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
     static void Frame()
     {
-        if (step is float s) { Frames.Step(s); return; }
+        // A fixed step lets background work (such as loading an audio pack) finish first, as it would in real time.
+        if (step is float s) { SpinWait.SpinUntil(() => ThreadPool.PendingWorkItemCount == 0 && Busy() == 0, 5000); Frames.Step(s); return; }
         Thread.Sleep(16);
         float now = (float)clock.Elapsed.TotalSeconds;
         Frames.Step(Math.Max(0, now - Time.time));
     }
+    static int Busy() { ThreadPool.GetMaxThreads(out int max, out _); ThreadPool.GetAvailableThreads(out int free, out _); return max - free; }
     static void Wait(float seconds) { float end = Time.time + seconds; while (Time.time < end) Frame(); }
 
     static void Menu()
