@@ -12,8 +12,12 @@ sealed class GameRun
     static readonly string Built = typeof(GameRun).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "GameFolder").Value!;
     public readonly string Folder = Directory.CreateTempSubdirectory("dice-kingdoms-").FullName;
 
+    static readonly System.Collections.Concurrent.ConcurrentBag<string> made = new();
+    static GameRun() => AppDomain.CurrentDomain.ProcessExit += (_, _) => { foreach (var f in made) Directory.Delete(f, true); };
+
     public GameRun()
     {
+        made.Add(Folder);
         foreach (var file in Directory.GetFiles(Built, "*", SearchOption.AllDirectories).Where(f => !f.Contains(Path.Combine("BepInEx", "config"))))
         {
             var target = Path.Combine(Folder, Path.GetRelativePath(Built, file));

@@ -4,7 +4,11 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Host and clients are game processes on this machine, in real time.</summary>
+[CollectionDefinition(nameof(NetworkTests), DisableParallelization = true)]
+public class NetworkCollection { }
+
+/// <summary>Host and clients are game processes on this machine, in real time, so they run alone.</summary>
+[Collection(nameof(NetworkTests))]
 public class NetworkTests
 {
     static (string Host, string Client) Lobby(int port, GameRun client, string[] hostCommands, params string[] clientCommands)
