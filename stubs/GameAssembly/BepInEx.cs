@@ -188,7 +188,6 @@ namespace BepInEx.Unity.IL2CPP
             if (!manager) manager = new UnityEngine.GameObject("BepInEx_Manager");
             return manager!.AddComponent<T>();
         }
-        internal static UnityEngine.GameObject? Manager => manager;
         public static IEnumerable<UnityEngine.GameObject> Kept => manager ? new[] { manager! } : Array.Empty<UnityEngine.GameObject>();
     }
 }

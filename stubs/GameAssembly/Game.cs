@@ -243,7 +243,7 @@ namespace DiceKingdoms.Game
 
     public sealed class Building : Il2CppSystem.Object
     {
-        public struct Id { public int value; public override string ToString() => value.ToString(); }
+        public struct Id { public int value; }
         public Id id { get; set; }
         public BuildingType type { get; set; } = null!;
         public int2 position { get; set; }

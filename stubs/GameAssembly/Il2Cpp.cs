@@ -149,23 +149,11 @@ namespace Il2CppSystem.Collections.Generic
     public class List<T> : IEnumerable<T>
     {
         internal readonly System.Collections.Generic.List<T> items = new();
-        public List() { }
-        public List(System.Collections.Generic.IEnumerable<T> values) => items.AddRange(values);
         protected override System.Collections.Generic.IEnumerable<T> Items => items;
         public int Count => items.Count;
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public void Add(T item) => items.Add(item);
         public bool Remove(T item) => items.Remove(item);
-        public void Clear() => items.Clear();
-    }
-    public class HashSet<T> : IEnumerable<T>
-    {
-        internal readonly System.Collections.Generic.HashSet<T> items = new();
-        protected override System.Collections.Generic.IEnumerable<T> Items => items;
-        public int Count => items.Count;
-        public bool Add(T item) => items.Add(item);
-        public bool Remove(T item) => items.Remove(item);
-        public bool Contains(T item) => items.Contains(item);
         public void Clear() => items.Clear();
     }
     public class Dictionary<TKey, TValue> : IEnumerable<System.Collections.Generic.KeyValuePair<TKey, TValue>> where TKey : notnull
@@ -199,7 +187,6 @@ namespace Il2CppSystem.IO
         public override void Write(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> buffer, int offset, int count)
         { for (int i = offset; i < offset + count; i++) inner.WriteByte(buffer[i]); }
         public override long Position { get => inner.Position; set => inner.Position = value; }
-        public byte[] ToArray() => inner.ToArray();
         public override void Dispose() => inner.Dispose();
     }
 }

@@ -63,10 +63,8 @@ namespace DiceKingdoms.Interface
         }
         public Il2CppReferenceArray<TabDefinition> tabs { get; set; } = new(0);
         public Dictionary<GameObject, int> titleIndex { get; } = new();
-        public int selected { get; private set; }
         public void SelectTab(int index)
         {
-            selected = index;
             for (int i = 0; i < tabs.Length; i++) { tabs[i].title.Selected = i == index; tabs[i].content.gameObject.SetActive(i == index); }
         }
     }

@@ -35,7 +35,6 @@ namespace MLAPI
         enum Kind : byte { Request = 1, Approved, Refused, Named, Start }
         public static NetworkingManager? Singleton { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         public ulong ServerClientId => NetworkConfig.NetworkTransport.ServerClientId;
         public NetworkConfig NetworkConfig { get; } = new();
@@ -53,7 +52,7 @@ namespace MLAPI
         /// <summary>Hosts on this machine; with no port, a solo host that nobody can join.</summary>
         public static NetworkingManager StartHost(int? port)
         {
-            var net = Create(); net.IsServer = net.IsClient = true; net.LocalClientId = net.ServerClientId;
+            var net = Create(); net.IsServer = true; net.LocalClientId = net.ServerClientId;
             net.AddClient(net.LocalClientId);
             if (port is int p)
             {
@@ -64,7 +63,7 @@ namespace MLAPI
         }
         public static NetworkingManager StartClient(int port)
         {
-            var net = Create(); net.IsClient = true;
+            var net = Create();
             var client = new TcpClient(); client.Connect(IPAddress.Loopback, port);
             net.Listen(net.ServerClientId, client);
             net.Write(net.ServerClientId, Kind.Request, Array.Empty<byte>());

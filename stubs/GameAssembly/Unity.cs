@@ -73,7 +73,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new();
         internal bool activeSelf = true;
         internal Scene sceneValue = SceneManagement.SceneManager.GetActiveScene();
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -205,11 +204,7 @@ namespace UnityEngine
         public static Vector2 zero => new(0, 0);
         public static Vector2 one => new(1, 1);
     }
-    public struct Vector3
-    {
-        public float x, y, z;
-        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    }
+    public struct Vector3 { public float x, y, z; }
     public struct Quaternion { public float x, y, z, w; }
     public struct Color
     {
@@ -231,7 +226,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime => time;
         public static float realtimeSinceStartup => time;
-        public static float deltaTime { get; internal set; }
     }
 
     public static class Resources
@@ -264,7 +258,7 @@ namespace UnityEngine
         /// <summary>One frame: Start once and Update on every enabled behaviour, audio, then the destroys.</summary>
         public static void Step(float seconds)
         {
-            Time.frameCount++; Time.deltaTime = seconds; Time.time += seconds;
+            Time.frameCount++; Time.time += seconds;
             foreach (var b in objects.ToArray().SelectMany(g => g.components).OfType<Behaviour>().ToArray())
             {
                 if (!b.isActiveAndEnabled) continue;
