@@ -84,7 +84,7 @@ public static class SkullRules
     }
     /// <summary>
     /// Rounds to the nearest whole percent and clamps to 0..100. For example, 30 at 150% gives
-    /// (4500+50)/100 = 46. The long multiply avoids overflow.
+    /// (4500+50)/100 = 45. The long multiply avoids overflow.
     /// </summary>
     public static int Scale(int original, int percent) => (int)Math.Clamp((original * (long)percent + 50) / 100, 0, 100);
 }
