@@ -71,7 +71,7 @@ public sealed class ControlPanel : MonoBehaviour
             {
                 if (now < next) return;
                 next = now + 1;
-                var found = Resources.FindObjectsOfTypeAll<SettingSetsInterface>().FirstOrDefault(s => s != null);
+                var found = Resources.FindObjectsOfTypeAll<SettingSetsInterface>().FirstOrDefault();
                 if (found == null) return;
                 Build(found);
             }

@@ -96,7 +96,13 @@ namespace UnityEngine
             var component = (T)(type.GetConstructor(Type.EmptyTypes) is { } plain ? plain.Invoke(null)
                 : Activator.CreateInstance(type, Il2CppObjectBase.Allocate())!);
             component.gameObjectValue = this;
-            if (component is Transform t) { t.children.AddRange(transform.children); t.parentValue = transform.parentValue; components[0] = t; }
+            if (component is Transform t)
+            {
+                var old = transform; t.children.AddRange(old.children); t.parentValue = old.parentValue;
+                foreach (var c in t.children) c.parentValue = t;
+                if (t.parentValue != null) t.parentValue.children[t.parentValue.children.IndexOf(old)] = t;
+                components[0] = t;
+            }
             else components.Add(component);
             if (component is Behaviour b) b.Activate();
             return component;
