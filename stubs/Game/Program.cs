@@ -42,7 +42,7 @@ static class Program
             }
         World.Boot();
         NetworkEvents();
-        GameState.Left += () => { match = null; Menu(); };
+        GameState.Left += () => { match = null; MLAPI.NetworkingManager.Singleton?.Shutdown(); Menu(); };
         var input = new BlockingCollection<string>();
         new Thread(() => { string? line; while ((line = Console.ReadLine()) != null) input.Add(line); input.CompleteAdding(); }) { IsBackground = true }.Start();
         Frame();
