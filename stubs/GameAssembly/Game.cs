@@ -384,12 +384,8 @@ namespace DiceKingdoms.Game
             int last = table.Max(d => d.threshold);
             count = 0;
             var at = table.Where(d => d.threshold == Math.Min(skulls, last)).ToArray();
-            if (at.Length == 0) return table.Where(d => d.threshold <= skulls).OrderBy(d => d.threshold).LastOrDefault() is { } below ? Pick(new[] { below }, out count, skulls, last) : null;
-            return Pick(at, out count, skulls, last);
-        }
-        Disaster Pick(Disaster[] candidates, out int count, int skulls, int last)
-        {
-            var d = candidates[random.Next(candidates.Length)];
+            if (at.Length == 0) return null;
+            var d = at[random.Next(at.Length)];
             count = d is Meteorite && skulls > last && game.lobbySettings.MultiMeteor ? skulls - last + 1 : 1;
             return d;
         }

@@ -186,24 +186,17 @@ namespace DiceKingdoms.Interface
         }
     }
 
-    public class BuildingPlacer : MonoBehaviour
+    /// <summary>What both building placers have: the building in hand and its sounds.</summary>
+    public abstract class Placer : MonoBehaviour
     {
         public BuildingType? CurrentBuildingType { get; set; }
         public Sound? placeSound { get; set; }
         public Sound? rotateSound { get; set; }
         public Pool audioSources { get; set; } = null!;
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Place() { if (placeSound) audioSources.Play(placeSound!, new Il2CppSystem.Nullable<Vector3>()); }
+        protected void PlaySound() { if (placeSound) audioSources.Play(placeSound!, new Il2CppSystem.Nullable<Vector3>()); }
     }
-    public class BuildingBulkPlacer : MonoBehaviour
-    {
-        public BuildingType? CurrentBuildingType { get; set; }
-        public Sound? placeSound { get; set; }
-        public Sound? rotateSound { get; set; }
-        public Pool audioSources { get; set; } = null!;
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Place() { if (placeSound) audioSources.Play(placeSound!, new Il2CppSystem.Nullable<Vector3>()); }
-    }
+    public class BuildingPlacer : Placer { [MethodImpl(MethodImplOptions.NoInlining)] public void Place() => PlaySound(); }
+    public class BuildingBulkPlacer : Placer { [MethodImpl(MethodImplOptions.NoInlining)] public void Place() => PlaySound(); }
 }
 
 namespace DiceKingdoms.Interface.Particles
