@@ -98,8 +98,11 @@ public class DisasterControlTests
     [Fact]
     public void GaugeDimsDisabledDisasters()
     {
-        var output = Solo(new GameRun(), new[] { "set Disasters.DiceKingdoms.Game.Robbers false" }, "skulls 4", "gauge");
-        Assert.Contains("Icon 3: Robbers RGBA(0.31, 0.21, 0.07, 0.60)", output);
+        var output = Solo(new GameRun(), new[] { "set Disasters.DiceKingdoms.Game.Robbers false" }, "skulls 4", "skulls 4", "gauge",
+            "settings", "tab Disaster Control", "click Robbers", "close", "phase harvest", "skulls 4", "gauge");
+        // A second set dims from the original colour, not again; enabling the disaster puts the colour back.
+        var robbers = Regex.Matches(output, @"Icon 3: Robbers (.*)").Select(m => m.Groups[1].Value).ToArray();
+        Assert.Equal(new[] { "RGBA(0.31, 0.21, 0.07, 0.60)", "RGBA(0.90, 0.60, 0.20, 1.00)" }, robbers);
         Assert.Contains("Icon 4: Disease RGBA(0.40, 0.80, 0.30, 1.00) selected x1", output);
     }
 

@@ -87,6 +87,8 @@ internal static class GaugePatch
 
     static void Postfix(Interface.DisasterGauge __instance)
     {
+        // Puts back the colours of the last tint first, so each set dims from the original colour.
+        if (tints.Remove(__instance.Pointer, out var last)) foreach (var (image, color) in last.Colors) image.color = color;
         if (Plugin.Session.Active.Disabled.Length == 0 || __instance.icons == null || __instance.thresholds == null || __instance.disasters == null) return;
         var changed = new System.Collections.Generic.List<(UnityEngine.UI.Image, UnityEngine.Color)>();
         var values = __instance.disasters.Values.ToArray();

@@ -147,7 +147,7 @@ static class World
         {
             var icon = Child<DisasterIcon>(gauge.gameObject, "Icon " + t);
             icon.disasterImage = icon.gameObject.AddComponent<UnityEngine.UI.Image>();
-            icon.disasterImage.color = icon.baseColor = palette[gauge.icons.Count % palette.Length];
+            icon.disasterImage.color = palette[gauge.icons.Count % palette.Length];
             gauge.icons.Add(icon); gauge.thresholds.Add(t);
         }
         foreach (var b in grid.Buildings.Where(b => b.type.faces.Length > 0))

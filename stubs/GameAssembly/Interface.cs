@@ -72,7 +72,6 @@ namespace DiceKingdoms.Interface
     public class DisasterIcon : MonoBehaviour
     {
         public UnityEngine.UI.Image disasterImage { get; set; } = null!;
-        public Color baseColor { get; set; }
         public bool Selected { get; set; }
         public int Multiplier { get; set; }
     }
@@ -94,7 +93,6 @@ namespace DiceKingdoms.Interface
                 int last = thresholds.Max(), reached = thresholds.Where(t => t <= Math.Min(value, last)).DefaultIfEmpty(-1).Max();
                 for (int i = 0; i < icons.Count; i++)
                 {
-                    icons[i].disasterImage.color = icons[i].baseColor;
                     icons[i].Selected = thresholds[i] == reached;
                     icons[i].Multiplier = icons[i].Selected ? Math.Max(1, value - last + 1) : 0;
                 }
