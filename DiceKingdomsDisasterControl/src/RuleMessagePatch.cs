@@ -6,4 +6,4 @@ using MLAPI.Messaging;
 namespace DiceKingdoms.DisasterControl;
 
 [HarmonyPatch(typeof(CustomMessagingManager), nameof(CustomMessagingManager.InvokeNamedMessage))]
-static class RuleMessagePatch { static bool Prefix(ulong __0, ulong __1, Stream __2) { if (__0 != NetworkedBehaviour.HashMethodName("Garbetix.DisasterControl.v1")) return true; Plugin.Session.Receive(__1, __2); return false; } }
+static class RuleMessagePatch { static bool Prefix(ulong __0, ulong __1, Stream __2) { if (__0 != NetworkedBehaviour.HashMethodName(RuleSession.Channel)) return true; Plugin.Session.Receive(__1, __2); return false; } }

@@ -166,7 +166,7 @@ public sealed partial class RuleSession
                 {
                     Status = failures.TryGetValue(id, out var reason)
                         ? $"Cannot start: {reason}"
-                        : "Waiting for Disaster Control 0.9.1 on every player.";
+                        : $"Waiting for Disaster Control {Plugin.Version} on every player.";
                     return false;
                 }
             }
@@ -291,7 +291,7 @@ public sealed partial class RuleSession
                 foreach (var stale in acknowledgements.Keys.Where(id => !peers.Contains(id)).ToArray()) acknowledgements.Remove(stale);
                 foreach (var stale in failures.Keys.Where(id => !peers.Contains(id)).ToArray()) failures.Remove(stale);
                 exposedPeers.RemoveWhere(id => !peers.Contains(id));
-                var packet = new Packet { Kind = "rules", Version = "0.9.1", Session = session, Revision = revision, Digest = digest,
+                var packet = new Packet { Kind = "rules", Version = Plugin.Version, Session = session, Revision = revision, Digest = digest,
                     Catalog = Catalog.Signature, Rules = Settings.Serialize(active) };
                 foreach (ulong peer in peers)
                 {
@@ -330,13 +330,13 @@ public sealed partial class RuleSession
             {
                 // Only currently connected clients may confirm or report failures.
                 if (!net.ConnectedClients.ContainsKey(sender)) return;
-                if (packet.Kind == "ack" && packet.Version == "0.9.1" && packet.Session == session &&
+                if (packet.Kind == "ack" && packet.Version == Plugin.Version && packet.Session == session &&
                     packet.Revision == revision && packet.Digest == digest)
                 {
                     acknowledgements[sender] = digest; failures.Remove(sender);
                     if (!active.Modified) exposedPeers.Remove(sender);
                 }
-                else if (packet.Kind == "error" || packet.Kind == "ack" && packet.Version != "0.9.1")
+                else if (packet.Kind == "error" || packet.Kind == "ack" && packet.Version != Plugin.Version)
                 { failures[sender] = "incompatible version or game data on player " + sender; acknowledgements.Remove(sender); }
                 return;
             }
@@ -352,11 +352,11 @@ public sealed partial class RuleSession
             if (frozen || (received && (packet.Session != session || packet.Revision < revision))) return;
             // On a version or data mismatch the client falls back to vanilla and reports an error,
             // so the host blocks a modified start.
-            if (!Plugin.Healthy || packet.Version != "0.9.1" || packet.Catalog != Catalog.Signature)
+            if (!Plugin.Healthy || packet.Version != Plugin.Version || packet.Catalog != Catalog.Signature)
             {
                 active = new(); received = false;
                 clientError = "Incompatible Disaster Control version, game binary or disaster data. Modified start is blocked.";
-                Send(net.ServerClientId, new Packet { Kind = "error", Version = "0.9.1" });
+                Send(net.ServerClientId, new Packet { Kind = "error", Version = Plugin.Version });
                 return;
             }
             var rules = Settings.Parse(packet.Rules);
@@ -368,7 +368,7 @@ public sealed partial class RuleSession
             // the host claimed, with a 32-character session and a positive revision.
             if (check != packet.Digest || packet.Session.Length != 32 || packet.Revision <= 0) return;
             active = rules; digest = check; session = packet.Session; revision = packet.Revision; received = true; clientError = "";
-            Send(net.ServerClientId, new Packet { Kind = "ack", Version = "0.9.1", Session = session, Revision = revision, Digest = check });
+            Send(net.ServerClientId, new Packet { Kind = "ack", Version = Plugin.Version, Session = session, Revision = revision, Digest = check });
         }
         catch (Exception exception) { Plugin.Error(exception); }
     }
