@@ -269,7 +269,7 @@ public sealed class ControlPanel : MonoBehaviour
         button.onClick = new();
         // Exceptions are caught and logged here so that a failing edit cannot propagate out of
         // Unity's click dispatch.
-        button.onClick.AddListener((UnityEngine.Events.UnityAction)new Action(() => { try { action(); } catch (Exception exception) { Plugin.Error(exception); } }));
+        button.onClick.AddListener(new Action(() => { try { action(); } catch (Exception exception) { Plugin.Error(exception); } }));
         return button;
     }
 }

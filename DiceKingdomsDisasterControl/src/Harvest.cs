@@ -12,7 +12,7 @@ internal static class SkullAccountingPatch
         if (!Plugin.Session.Active.AllowSkullReroll || __instance.Data == null || __instance.disasterGauge == null) return;
         var data = __instance.Data;
         // Summed in long and clamped to 0..int.MaxValue, so large or negative totals cannot wrap.
-        var raw = (long)data.TotalYields.disaster + (long)data.Island.statistics.Storage.stored.disaster;
+        var raw = (long)data.TotalYields.disaster + data.Island.statistics.Storage.stored.disaster;
         __instance.disasterGauge.Value = (int)System.Math.Clamp(raw, 0L, int.MaxValue);
         var collected = __instance.alreadyCollected; collected.disaster = data.TotalYields.disaster; __instance.alreadyCollected = collected;
     }

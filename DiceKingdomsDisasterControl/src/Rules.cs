@@ -17,7 +17,7 @@ public sealed record Rules
     public int DiseasePercent { get; init; } = 100;
     public int RevoltPercent { get; init; } = 100;
     public int MeteorLimit { get; init; } = 16;
-    public string[] Disabled { get; init; } = global::System.Array.Empty<string>();
+    public string[] Disabled { get; init; } = Array.Empty<string>();
     /// <summary>
     /// Compared field by field against the vanilla defaults. The Preset value alone does not count
     /// as a modification.
