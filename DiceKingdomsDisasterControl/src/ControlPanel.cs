@@ -181,22 +181,19 @@ public sealed class ControlPanel : MonoBehaviour
         {
             // Cycles through every Preset value and wraps to the first after the last. Custom
             // keeps the current draft, while the other presets are rebuilt from Rules.For.
-            var next = (Preset)(((int)Plugin.Session.Draft.Preset + 1) % Enum.GetValues<Preset>().Length);
-            Plugin.Session.Set(next == Preset.Custom ? Plugin.Session.Draft with { Preset = Preset.Custom } : Rules.For(next, Catalog.Ids));
+            var nextPreset = (Preset)(((int)Plugin.Session.Draft.Preset + 1) % Enum.GetValues<Preset>().Length);
+            Plugin.Session.Set(nextPreset == Preset.Custom ? Plugin.Session.Draft with { Preset = Preset.Custom } : Rules.For(nextPreset, Catalog.Ids));
             rendered = "";
         });
         Row(ref y, L("Meteor targeting", "Попадания метеоритов"), TargetName(rules.Targeting), L("Protect Castle: exclude the full castle footprint plus impact radius. Safer: prefer 2 extra tiles of clearance. No safe land: skip this meteor.", "Защита учитывает всю площадь замка и радиус удара. Safer добавляет отступ 2 клетки. Нет безопасной земли — удар пропускается."), () => Edit(v => v with { Targeting = (MeteorTargeting)(((int)v.Targeting + 1) % 3) }));
         Row(ref y, L("Excess skulls", "Избыток черепов"), ExcessName(rules.Excess), L($"Cycle uses native thresholds {Catalog.First}–{Catalog.Last}. Single / NoExcess keep one threshold meteor; extra meteors are removed.", $"Цикл использует реальные пороги {Catalog.First}–{Catalog.Last}. Single / NoExcess сохраняют первый метеорит и убирают дополнительные."), () => Edit(v => v with { Excess = (ExcessSkullMode)(((int)v.Excess + 1) % 4) }));
         Row(ref y, L("Skull reroll", "Переброс черепов"), On(rules.AllowSkullReroll), L("Select skull dice normally. Each reroll spends a native attempt; research and face probabilities are unchanged.", "Выбирайте кубики с черепами. Переброс расходует штатную попытку с учётом исследований."), () => Edit(v => v with { AllowSkullReroll = !v.AllowSkullReroll }));
         Row(ref y, L("Force Multi-Meteor", "Несколько метеоритов"), On(rules.ForceMultiMeteor), L("Forces the lobby option with Vanilla excess skulls. Other excess modes allow at most one meteor.", "Включает Multi-Meteor при оригинальном режиме избытка. В остальных режимах остаётся не больше одного удара."), () => Edit(v => v with { ForceMultiMeteor = !v.ForceMultiMeteor }));
-        var disease = rules.DiseasePercent;
         // Steps by 25 and caps at 200, then wraps to 0: 0, 25, …, 200, 0.
-        Row(ref y, L("Disease intensity", "Сила болезни"), disease + "%", L("Multiplier of the original Disease percentage. Separate Plague has its own toggle.", "Множитель штатной силы Disease. У Plague отдельный переключатель."), () => Edit(v => v with { DiseasePercent = v.DiseasePercent >= 200 ? 0 : Math.Min(200, v.DiseasePercent + 25) }));
-        var revolt = rules.RevoltPercent;
-        Row(ref y, L("Revolt intensity", "Сила восстания"), revolt + "%", L("Multiplier of original military point loss; actual loss is capped at 100%.", "Множитель потери военной силы (мечи). Итоговая потеря не больше 100%."), () => Edit(v => v with { RevoltPercent = v.RevoltPercent >= 200 ? 0 : Math.Min(200, v.RevoltPercent + 25) }));
-        var meteorLimit = rules.MeteorLimit;
+        Row(ref y, L("Disease intensity", "Сила болезни"), rules.DiseasePercent + "%", L("Multiplier of the original Disease percentage. Separate Plague has its own toggle.", "Множитель штатной силы Disease. У Plague отдельный переключатель."), () => Edit(v => v with { DiseasePercent = v.DiseasePercent >= 200 ? 0 : Math.Min(200, v.DiseasePercent + 25) }));
+        Row(ref y, L("Revolt intensity", "Сила восстания"), rules.RevoltPercent + "%", L("Multiplier of original military point loss; actual loss is capped at 100%.", "Множитель потери военной силы (мечи). Итоговая потеря не больше 100%."), () => Edit(v => v with { RevoltPercent = v.RevoltPercent >= 200 ? 0 : Math.Min(200, v.RevoltPercent + 25) }));
         // Doubles up to 32, then wraps to 1: 1, 2, 4, 8, 16, 32, 1.
-        Row(ref y, L("Meteor safety limit", "Лимит метеоритов"), meteorLimit.ToString(), L("Changing this value enables a bounded custom rule set. Balanced uses a cycle with at most one meteor per island.", "Изменение лимита включает свои правила. В Balanced цикл даёт не больше одного метеорита на остров."), () => Edit(v => v with { MeteorLimit = v.MeteorLimit >= 32 ? 1 : Math.Min(32, v.MeteorLimit * 2) }));
+        Row(ref y, L("Meteor safety limit", "Лимит метеоритов"), rules.MeteorLimit.ToString(), L("Changing this value enables a bounded custom rule set. Balanced uses a cycle with at most one meteor per island.", "Изменение лимита включает свои правила. В Balanced цикл даёт не больше одного метеорита на остров."), () => Edit(v => v with { MeteorLimit = v.MeteorLimit >= 32 ? 1 : Math.Min(32, v.MeteorLimit * 2) }));
         foreach (var captured in Catalog.Ids)
         {
             // The disabled list is kept sorted with ordinal ordering, so the same set of disabled

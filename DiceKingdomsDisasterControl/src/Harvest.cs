@@ -50,8 +50,7 @@ internal static class MeteorPatch
             // Euclidean test in long, so squaring large coordinates cannot overflow int.
             bool Safe(Unity.Mathematics.int2 by, long r) { foreach (var c in castle) { long xx = by.x - (long)c.x, yy=by.y-(long)c.y; if (xx*xx+yy*yy <= r*r) return false; } return true; }
             // ProtectCastle keeps an impact that is already clear. Every other case retargets.
-            bool protect = Plugin.Session.Active.Targeting == MeteorTargeting.ProtectCastle && Safe(impact, radius);
-            if (protect) return;
+            if (Plugin.Session.Active.Targeting == MeteorTargeting.ProtectCastle && Safe(impact, radius)) return;
             var outer = new System.Collections.Generic.List<Unity.Mathematics.int2>(); var safer = new System.Collections.Generic.List<Unity.Mathematics.int2>();
             // Caps the scan at 1,048,576 tiles, for example 1024x1024.
             if (grid.size.x <= 0 || grid.size.y <= 0 || (long)grid.size.x * grid.size.y > 1048576)
@@ -65,7 +64,7 @@ internal static class MeteorPatch
             if (outer.Count == 0) { __instance.__1__state = -1; __result = false; return; }
             // The pick is fixed by the occurrence seed. Seed 7 with 5 candidates picks index 2, so
             // the same seed gives the same tile.
-            uint seed = __instance.occurrence.Seed; __instance._impact_5__3 = outer[(int)(seed % (uint)outer.Count)];
+            __instance._impact_5__3 = outer[(int)(__instance.occurrence.Seed % (uint)outer.Count)];
         } catch (System.Exception e) { __instance.__1__state = -1; __result = false; Plugin.Session.Fail(e); }
     }
 }

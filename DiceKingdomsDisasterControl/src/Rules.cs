@@ -202,8 +202,8 @@ public sealed partial class RuleSession
         if (!InScope) { active = new(); return; }
         if (IsHost) active = Plugin.Settings.Local;
         else if (!received) active = new();
-        string json = Settings.Serialize(active), next = Hash(json);
-        if (next != digest) { digest = next; revision++; acknowledgements.Clear(); failures.Clear(); sent = ""; }
+        string hash = Hash(Settings.Serialize(active));
+        if (hash != digest) { digest = hash; revision++; acknowledgements.Clear(); failures.Clear(); sent = ""; }
     }
     private string Hash(string json) => Convert.ToHexString(
         System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes($"{Catalog.Signature}\n{json}")));
