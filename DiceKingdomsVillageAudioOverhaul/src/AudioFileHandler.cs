@@ -29,7 +29,7 @@ public sealed class AudioFileHandler : DownloadHandler {
     private static readonly ClipCall GetAudio = IL2CPP.ResolveICall<ClipCall>("UnityEngine.Networking.DownloadHandlerAudioClip::get_audioClip");
     private static readonly StreamCall SetStream = IL2CPP.ResolveICall<StreamCall>("UnityEngine.Networking.DownloadHandlerAudioClip::set_streamAudio");
 
-    [HideFromIl2CppAttribute]
+    [HideFromIl2Cpp]
     internal void Initialize(string uri, AudioType type, bool streaming) {
         // The native handler has to exist before streaming can be set on it, and a zero pointer
         // means Unity refused to build it.
@@ -38,7 +38,7 @@ public sealed class AudioFileHandler : DownloadHandler {
         SetStream(Pointer, streaming);
     }
 
-    [HideFromIl2CppAttribute]
+    [HideFromIl2Cpp]
     internal AudioClip? GetClip() {
         var clip = GetAudio(Pointer);
         // A zero pointer means no clip is available yet, or decoding failed, so null is returned.

@@ -675,11 +675,11 @@ public sealed class AudioRuntime : MonoBehaviour
 				// Menu music gets a shuffled pick and no looping, so UpdateMenuPlaylist can chain
 				// tracks; the slot's ticket is recorded so that loop can tell when the pool hands
 				// the slot to another sound.
-				bool mediaContext = replacing && snap.Event == "music:menu";
+				bool menuPlaylist = replacing && snap.Event == "music:menu";
 				concrete.Stop();
-				concrete.clip = target[mediaContext ? Bag("menu").Next(target.Length) : 0];
-				concrete.loop = !mediaContext && snap.Loop;
-				if (mediaContext)
+				concrete.clip = target[menuPlaylist ? Bag("menu").Next(target.Length) : 0];
+				concrete.loop = !menuPlaylist && snap.Loop;
+				if (menuPlaylist)
 				{
 					menuPool = pool;
 					menuSlot = source;
