@@ -17,7 +17,7 @@ sealed class Settings
     readonly ConfigEntry<int> disease;
     readonly ConfigEntry<int> revolt;
     readonly ConfigEntry<int> limit;
-    readonly Dictionary<string, ConfigEntry<bool>> events = new(StringComparer.Ordinal);
+    readonly Dictionary<string, ConfigEntry<bool>> disasters = new(StringComparer.Ordinal);
     bool writing;
     public ConfigEntry<string> Language { get; }
     public Rules Local { get; private set; } = new();
@@ -43,7 +43,7 @@ sealed class Settings
     {
         writing = true;
         try
-        { foreach (var id in ids) if (!events.ContainsKey(id)) events.Add(id, file.Bind("Disasters", id, true, "Enable " + id + ". Starvation is independent and is never disabled.")); }
+        { foreach (var id in ids) if (!disasters.ContainsKey(id)) disasters.Add(id, file.Bind("Disasters", id, true, "Enable " + id + ". Starvation is independent and is never disabled.")); }
         finally { writing = false; }
         // Once the disaster entries exist, the stored preset is reapplied so its enable flags
         // cover the newly found ids.
@@ -54,13 +54,13 @@ sealed class Settings
         // An undefined preset value in the file resets everything to default rules instead of
         // failing.
         if (!Enum.IsDefined(preset.Value)) { Set(new Rules()); return; }
-        if (usePreset && preset.Value != Preset.Custom) { Set(Rules.For(preset.Value, events.Keys)); return; }
+        if (usePreset && preset.Value != Preset.Custom) { Set(Rules.For(preset.Value, disasters.Keys)); return; }
         Set(new Rules
         { Preset = Preset.Custom,
           Targeting = Enum.IsDefined(targeting.Value) ? targeting.Value : MeteorTargeting.VanillaTargeting,
           Excess = Enum.IsDefined(excess.Value) ? excess.Value : ExcessSkullMode.Vanilla, AllowSkullReroll = reroll.Value, ForceMultiMeteor = multi.Value,
           DiseasePercent = Math.Clamp(disease.Value, 0, 200), RevoltPercent = Math.Clamp(revolt.Value, 0, 200), MeteorLimit = Math.Clamp(limit.Value, 1, 32),
-          Disabled = events.Where(e => !e.Value.Value).Select(e => e.Key).OrderBy(x => x, StringComparer.Ordinal).ToArray() });
+          Disabled = disasters.Where(e => !e.Value.Value).Select(e => e.Key).OrderBy(x => x, StringComparer.Ordinal).ToArray() });
     }
     public void Set(Rules rules)
     {
@@ -73,7 +73,7 @@ sealed class Settings
             Local = rules; preset.Value = rules.Preset; targeting.Value = rules.Targeting; excess.Value = rules.Excess;
             reroll.Value = rules.AllowSkullReroll; multi.Value = rules.ForceMultiMeteor; disease.Value = rules.DiseasePercent;
             revolt.Value = rules.RevoltPercent; limit.Value = rules.MeteorLimit;
-            foreach (var e in events) e.Value.Value = rules.Enabled(e.Key);
+            foreach (var e in disasters) e.Value.Value = rules.Enabled(e.Key);
             file.Save();
         }
         finally { file.SaveOnConfigSet = old; writing = false; }
